@@ -16,6 +16,8 @@ using Alrinor.Setup.Clm.Mba.ViewModel;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Microsoft.Win32;
 
+[assembly: BootstrapperApplication(typeof(Alrinor.Setup.Clm.Mba.ClmBa))]
+
 namespace Alrinor.Setup.Clm.Mba
 {
     // ReSharper disable once IdentifierTypo
@@ -225,7 +227,7 @@ namespace Alrinor.Setup.Clm.Mba
             base.OnElevate(args);
         }
 
-        protected override void OnError(ErrorEventArgs args)
+        protected override void OnError(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.ErrorEventArgs args)
         {
             Engine.LogMethod(args);
             base.OnError(args);
@@ -387,7 +389,7 @@ namespace Alrinor.Setup.Clm.Mba
             base.OnShutdown(args);
         }
 
-        protected override void OnStartup(StartupEventArgs args)
+        protected override void OnStartup(Microsoft.Tools.WindowsInstallerXml.Bootstrapper.StartupEventArgs args)
         {
             Engine.LogMethod(args);
 
@@ -534,7 +536,7 @@ namespace Alrinor.Setup.Clm.Mba
             }
         }
 
-        private void ApplicationStartup(object sender, StartupEventArgs e)
+        private void ApplicationStartup(object sender, System.Windows.StartupEventArgs e)
         {
             m_bundle.Start();
         }

@@ -10,6 +10,7 @@ using System.Xml.Schema;
 using System.Xml.Serialization;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 using Alrinor.Setup.Clm.Mba.UI.Resources;
+using DetectRunningFlexera;
 
 namespace Alrinor.Setup.Clm.Mba
 {

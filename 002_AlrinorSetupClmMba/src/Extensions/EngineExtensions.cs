@@ -34,7 +34,7 @@ namespace Alrinor.Setup.Clm.Mba.Extensions
 
         public static void Log(this Engine engine, string logMessage)
         {
-            engine.Log(logLevel: DefaultLogLevel, message: logMessage);
+            engine.Log(level: DefaultLogLevel, message: logMessage);
         }
 
         public static string FormatStringVariable(this Engine engine, string variableName)

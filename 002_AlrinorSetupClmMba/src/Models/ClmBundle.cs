@@ -863,7 +863,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
 
         private void bootstrapper_ExecuteMsiMessage(object sender, ExecuteMsiMessageEventArgs e)
         {
-            if(e.MessageType == InstallMessage.Warning)
+            if(e.MessageType == Microsoft.Tools.WindowsInstallerXml.Bootstrapper.InstallMessage.Warning)
             {
                 Engine.Log("Warning message from package: {0}", e.PackageId);
                 MessageBox.Show(e.Message, Alrinor.Setup.Clm.Mba.UI.Resources.Strings.WizardCaption,
