@@ -377,6 +377,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
                 }
 
                 Engine.Log("Close applications before continue: {0}", RunningApps);
+                Bootstrapper.XmlLog.RunningApps = RunningApps;
 
                 // Without the full UI nobody can be asked, so blocking processes fail detection at
                 // once.
@@ -439,6 +440,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
                         // HotfixIds afterwards holds only the absent hotfixes.
                         result = AreHotFixInstalled(ref hotfixIds);
                         HotfixIds = hotfixIds;
+                        Bootstrapper.XmlLog.HotfixIds = HotfixIds;
                         if (!result)
                         {
                             hotfixIds.ForEach(id => { Engine.Log("Required hotfix {0} is not installed", id); });
