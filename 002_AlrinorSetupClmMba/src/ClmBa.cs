@@ -562,13 +562,13 @@ namespace Alrinor.Setup.Clm.Mba
         }
 
         /// <summary>
-        /// Only Install and Uninstall are accepted. Any other action shows an error box and makes
-        /// Run quit.
+        /// Only Install, Uninstall and Help are accepted. Any other action shows an error box and
+        /// makes Run quit.
         /// </summary>
         private bool CheckArguments()
         {
             LaunchAction requestedAction = this.Command.Action;
-            if (requestedAction == LaunchAction.Install || requestedAction == LaunchAction.Uninstall)
+            if (requestedAction == LaunchAction.Install || requestedAction == LaunchAction.Uninstall || requestedAction == LaunchAction.Help)
             {
                 return true;
             }
@@ -629,6 +629,7 @@ namespace Alrinor.Setup.Clm.Mba
             this.AddViewModelDataTemplate(window, typeof(ProgressViewModel), typeof(ProgressPage));
             this.AddViewModelDataTemplate(window, typeof(CompleteViewModel), typeof(CompletePage));
             this.AddViewModelDataTemplate(window, typeof(UninstallViewModel), typeof(UninstallPage));
+            this.AddViewModelDataTemplate(window, typeof(HelpViewModel), typeof(HelpPage));
 
       
 
