@@ -339,6 +339,22 @@ namespace Alrinor.Setup.Clm.Mba.Models
                 HotfixCheckRunning = false;
             }
 
+            try
+            {
+                // Like the hotfix check: the flag is set while the check runs and cleared after.
+                WindowsUpdatesPendingCheckRunning = true;
+                if (CheckPendingUpdates())
+                {
+                    DetectResult = DetectResult.WindowsUpdatesPending;
+                    e.Result = BootstrapperResult.Cancel;
+                    return;
+                }
+            }
+            finally
+            {
+                WindowsUpdatesPendingCheckRunning = false;
+            }
+
             // A stopped firewall service is only logged and does not block installation.
             if(!CheckServiceRunningState(WindowsFirewallService))
             {
