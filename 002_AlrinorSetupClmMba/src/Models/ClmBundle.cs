@@ -83,7 +83,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
             if (InstallationState == InstallationState.ShowHelp)
             {
                 // Nothing to do when we have to show the help.
-                // The application will be shutdown immediately.
+                // The help page stays until it is closed.
                 return;
             }
 
