@@ -1,10 +1,11 @@
+using Alrinor.Setup.Clm.Mba.UI.Resources;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
 
 namespace Alrinor.Setup.Clm.Mba.ViewModel
 {
     /// <summary>
     /// Progress page. A confirmed cancel reaches the engine here: the progress callbacks answer
-    /// Cancel once Bundle.Cancelled is set.
+    /// Cancel once Bundle.Cancelled is set. RequestedAction picks install or uninstall wording.
     /// </summary>
     internal class ProgressViewModel : ViewModelBase
     {
@@ -36,7 +37,52 @@ namespace Alrinor.Setup.Clm.Mba.ViewModel
         public bool CancelEnabled
         {
             get { return m_cancelEnabled; }
-            set { SetProperty(value, nameof(CancelEnabled), ref m_cancelEnabled); }
+            // CanceledMessage is computed from this flag, so its change notice is raised here.
+            set => SetProperty(value, nameof(CancelEnabled), ref m_cancelEnabled, () =>
+            {
+                OnPropertyChanged(nameof(CanceledMessage));
+            });
+        }
+
+        /// <summary>
+        /// Gets the progress headline.
+        /// </summary>
+        public string ProgressHeadline
+        {
+            get
+            {
+                return Bundle.RequestedAction == LaunchAction.Uninstall
+                    ? Strings.Progress_Headline_Uninstall : Strings.Progress_Headline;
+            }
+        }
+
+        /// <summary>
+        /// Gets the progress instructions.
+        /// </summary>
+        public string ProgressInstructions
+        {
+            get
+            {
+                return Bundle.RequestedAction == LaunchAction.Uninstall
+                    ? Strings.Progress_Instructions_Uninstall : Strings.Progress_Instructions;
+            }
+        }
+
+        /// <summary>
+        /// Gets the text shown once a cancel is confirmed; empty until then.
+        /// </summary>
+        public string CanceledMessage
+        {
+            get
+            {
+                // An empty string hides the note until a cancel is confirmed.
+                if (CancelEnabled)
+                {
+                    return string.Empty;
+                }
+                return Bundle.RequestedAction == LaunchAction.Uninstall
+                    ? Strings.Canceled_Message_Uninstall : Strings.Canceled_Message;
+            }
         }
         #endregion
 
