@@ -82,8 +82,13 @@ namespace Alrinor.Setup.Clm.Mba.Models
         {
             if (InstallationState == InstallationState.ShowHelp)
             {
-                // Nothing to do when we have to show the help.
-                // The help page stays until it is closed.
+                // Nothing to do when we have to show the help. With a full or passive UI the help
+                // page stays until it is closed; without a window the application is shut down at
+                // once.
+                if (Command.Display != Display.Full && Command.Display != Display.Passive)
+                {
+                    Application.Current.Shutdown();
+                }
                 return;
             }
 
@@ -734,6 +739,9 @@ namespace Alrinor.Setup.Clm.Mba.Models
 
             var lastError = "";
             var apps = new List<string>();
+            // The XML log's list is rebuilt on each scan so that it names only the processes of
+            // the last one.
+            Bootstrapper.XmlLog.BlockingProcesses.Clear();
 
             // list local processes which are using flexera subysyem.
             var processes = RuntimeFlexDetector.AnalyzeLocalSystem(@"C:\Program Files (x86)\Common Files\Alrinor Valleren\License-Server",
