@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml;
+using System.Xml.Schema;
 using Alrinor.Setup.Clm.Mba.UI.Resources;
 using DetectRunningFlexera;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
@@ -51,6 +52,10 @@ namespace Alrinor.Setup.Clm.Mba.Tests
 
             var success = WriteAndValidate(new XmlLog(TempLog()) { ExitCode = 0, RequestedAction = LaunchAction.Install });
             Assert.Null(success.SelectSingleNode("/ClmInstallationLog/BlockingProcesses"));
+
+            var withoutExitCode = new XmlDocument();
+            withoutExitCode.LoadXml("<ClmInstallationLog><Message>done</Message></ClmInstallationLog>");
+            Assert.Throws<XmlSchemaValidationException>(() => new XmlLog(TempLog()).ValidateDocument(withoutExitCode));
         }
 
         [Fact]

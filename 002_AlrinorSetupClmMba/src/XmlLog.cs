@@ -123,7 +123,7 @@ namespace Alrinor.Setup.Clm.Mba
                         var wrongProperties = new StringBuilder();
                         foreach (var property in WrongCommandLineProperties)
                         {
-                            wrongProperties.AppendFormat(property + ",");
+                            wrongProperties.Append(property + ",");
                         }
                         return String.Format(Strings.Invalid_CommandLine, wrongProperties);
                     case 1641: //reboot is initiated but still some VC redist reboot is necessary
@@ -217,18 +217,21 @@ namespace Alrinor.Setup.Clm.Mba
             // The schema is an embedded resource looked up by name. Renaming the file or the
             // default namespace changes that name, and GetManifestResourceStream then returns
             // null.
-            XmlReader xsdReader = new XmlTextReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("Alrinor.Setup.Clm.Mba.ClmInstallationLog-1.0.xsd"));
+            // Closing the reader also closes the resource stream it reads.
+            using (XmlReader xsdReader = new XmlTextReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("Alrinor.Setup.Clm.Mba.ClmInstallationLog-1.0.xsd")))
+            {
+                // parsing xml data
+                var document = XDocument.Load(new XmlNodeReader(doc));
 
-            // parsing xml data
-            var document = XDocument.Load(new XmlNodeReader(doc));
+                // create schema
+                XmlSchemaSet schema = new XmlSchemaSet();
+                // Uses the empty target namespace, matching the empty XmlRoot namespace of the log.
+                schema.Add("", xsdReader);
 
-            // create schema
-            XmlSchemaSet schema = new XmlSchemaSet();
-            // Uses the empty target namespace, matching the empty XmlRoot namespace of the log.
-            schema.Add("", xsdReader);
-
-            // validation
-            document.Validate(schema, (o, e) => { }, false);
+                // validation: without a handler, the first schema error throws an
+                // XmlSchemaValidationException.
+                document.Validate(schema, null, false);
+            }
         }
         
         #endregion
