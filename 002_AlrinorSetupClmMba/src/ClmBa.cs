@@ -79,12 +79,13 @@ namespace Alrinor.Setup.Clm.Mba
                                     UseShellExecute = true, // explicit shell execution required for vista/win7 to execute the url rather than rundll32
                                     Verb = "open"
                                 };
-                var process = new Process
+                using (var process = new Process
                               {
                                   StartInfo = startInfo
-                              };
-
-                process.Start();
+                              })
+                {
+                    process.Start();
+                }
             }
             finally // be sure to reset the cursor whether the URL is successfully opened or not.
             {
@@ -374,7 +375,7 @@ namespace Alrinor.Setup.Clm.Mba
 
 
             // Only install runs reload the written file and validate it. XmlDocument.Load throws
-            // if the file is missing or malformed.
+            // if the file is missing or malformed, ValidateDocument if it breaks the schema.
             if (this.XmlLog.RequestedAction == LaunchAction.Install)
             {
 
@@ -562,8 +563,8 @@ namespace Alrinor.Setup.Clm.Mba
         }
 
         /// <summary>
-        /// Only Install, Uninstall and Help are accepted. Any other action shows an error box and
-        /// makes Run quit.
+        /// Only Install, Uninstall and Help are accepted. Any other action makes Run quit, after an
+        /// error box in a full UI.
         /// </summary>
         private bool CheckArguments()
         {
@@ -573,10 +574,13 @@ namespace Alrinor.Setup.Clm.Mba
                 return true;
             }
 
-            MessageBox.Show(
-                string.Format(Strings.LaunchActionNotSupported, this.Command.Action),
-                Strings.WizardCaption,
-                MessageBoxButton.OK, MessageBoxImage.Error);
+            if (this.Command.Display == Display.Full)
+            {
+                MessageBox.Show(
+                    string.Format(Strings.LaunchActionNotSupported, this.Command.Action),
+                    Strings.WizardCaption,
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
             return false;
         }
     
@@ -598,7 +602,16 @@ namespace Alrinor.Setup.Clm.Mba
                 if (line.Count() == 2)
                 {
                     var xmlsPath = line[1].Trim();
-                    if (Directory.Exists(Path.GetDirectoryName(xmlsPath)))
+                    string xmlsDirectory = null;
+                    try
+                    {
+                        xmlsDirectory = Path.GetDirectoryName(xmlsPath);
+                    }
+                    catch (ArgumentException)
+                    {
+                        // An empty path or one with illegal characters is a wrong xmllog option.
+                    }
+                    if (Directory.Exists(xmlsDirectory))
                     {
                         this.XmlLog.FilePath = xmlsPath;
                     }
