@@ -612,6 +612,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
             {
                 switch (DetectResult)
                 {
+                    case DetectResult.PackageDowngradeRequired:
                     case DetectResult.BundleDowngradeRequired:
                         ErrorCode = ErrorCode.DowngradeNotPossible;
                         break;
@@ -820,7 +821,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
                             Engine.StringVariables["ClmAdminShortcut"] = splitArg[1];
                             break;
                         default:
-                            return;
+                            break;
                     }
                 }
             }
@@ -892,8 +893,11 @@ namespace Alrinor.Setup.Clm.Mba.Models
             if(e.MessageType == Microsoft.Tools.WindowsInstallerXml.Bootstrapper.InstallMessage.Warning)
             {
                 Engine.Log("Warning message from package: {0}", e.PackageId);
-                MessageBox.Show(e.Message, Alrinor.Setup.Clm.Mba.UI.Resources.Strings.WizardCaption,
-                    MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                if (Command.Display == Display.Full)
+                {
+                    ShowMessageBox(e.Message, Alrinor.Setup.Clm.Mba.UI.Resources.Strings.WizardCaption,
+                        MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                }
             }
         }
 
@@ -1109,13 +1113,15 @@ namespace Alrinor.Setup.Clm.Mba.Models
             processStartInfo.CreateNoWindow = true;
             processStartInfo.UseShellExecute = false;
             processStartInfo.RedirectStandardOutput = true;
-            proc = Process.Start(processStartInfo);
-
-            // The output lines are joined without separators, and each KB ID is found by a plain
-            // substring search.
-            while (!proc.StandardOutput.EndOfStream)
+            using (proc = Process.Start(processStartInfo))
             {
-                output += proc.StandardOutput.ReadLine();
+                // The output lines are joined without separators, and each KB ID is found by a
+                // plain substring search.
+                while (!proc.StandardOutput.EndOfStream)
+                {
+                    output += proc.StandardOutput.ReadLine();
+                }
+                proc.WaitForExit();
             }
 
             foreach (var hotfix in hotfixIds)
