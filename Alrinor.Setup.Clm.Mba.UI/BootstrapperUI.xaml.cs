@@ -145,7 +145,7 @@ namespace Alrinor.Setup.Clm.Mba.UI
     /// </summary>
     static HelpPage()
     {
-      CreateLicenseDocument();
+      CreateHelpDocument();
     }
 
     public HelpPage()
@@ -161,14 +161,14 @@ namespace Alrinor.Setup.Clm.Mba.UI
       this.rtbHelpCommandLines.Document = usageDocument;
     }
 
-    private static void CreateLicenseDocument()
+    private static void CreateHelpDocument()
     {
       var usageDocument = new FlowDocument();
       var textRange = new TextRange(usageDocument.ContentStart, usageDocument.ContentEnd);
-      var rtfLicense = global::Alrinor.Setup.Clm.Mba.UI.Resources.Strings.HelpCommandLine;
-      if (textRange.CanLoad(DataFormats.Rtf) && !string.IsNullOrEmpty(rtfLicense))
+      var rtfHelp = global::Alrinor.Setup.Clm.Mba.UI.Resources.Strings.HelpCommandLine;
+      if (textRange.CanLoad(DataFormats.Rtf) && !string.IsNullOrEmpty(rtfHelp))
       {
-        using (var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(rtfLicense)))
+        using (var memoryStream = new MemoryStream(Encoding.UTF8.GetBytes(rtfHelp)))
         {
           textRange.Load(memoryStream, DataFormats.Rtf);
         }
@@ -223,8 +223,7 @@ namespace Alrinor.Setup.Clm.Mba.UI
     {
       get
       {
-        var wih = new WindowInteropHelper(this);
-        return wih.Handle;
+        return new WindowInteropHelper(this).Handle;
       }
     }
   }
