@@ -427,7 +427,7 @@ namespace Alrinor.Setup.Clm.Mba
             XmlLog = new XmlLog(xmllog);
             // Exit code reported for any failure before the bundle sets one, including a refused
             // second instance, an unsupported action or an exception.
-            int globalExitCode = 1603;
+            int globalExitCode = (int)ErrorCode.Failed;
 
             // Checked before the mutex and any UI, so a bad xmllog value quits at once without
             // blocking other instances.
@@ -435,7 +435,7 @@ namespace Alrinor.Setup.Clm.Mba
             {
 
                 this.Engine.Log("Wrong xmllog parameter.");
-                globalExitCode=1639;
+                globalExitCode=(int)ErrorCode.InvalidCommandLine;
 
                 QuitEngine(globalExitCode);
                 return;
@@ -506,7 +506,7 @@ namespace Alrinor.Setup.Clm.Mba
 
                     // initialize UI with current application
                     this.Engine.Log(LogLevel.Verbose, "Creating a UI.");
-                    this.CreateMainWndow(this.m_bundle);
+                    this.CreateMainWindow(this.m_bundle);
                     // Closing the wizard window ends Application.Run.
                     Application.Current.ShutdownMode = ShutdownMode.OnLastWindowClose;
                 }
@@ -590,18 +590,18 @@ namespace Alrinor.Setup.Clm.Mba
 
             // Takes the first argument that contains "xmllog=" anywhere, case-sensitive. With no
             // such argument the temp default is kept and the check passes.
-            var lastXmlLogParameter = this.Command.GetCommandLineArgs()
+            var xmlLogParameter = this.Command.GetCommandLineArgs()
                 .FirstOrDefault(s => s.Contains("xmllog="));
 
-            if (lastXmlLogParameter != null)
+            if (xmlLogParameter != null)
             {
                 // Splits at the first '=' only, so the path may itself contain '='. Example:
                 // "xmllog=C:\Logs\r.xml" gives the path "C:\Logs\r.xml", and "C:\Logs" must
                 // already exist.
-                var line = lastXmlLogParameter.Split(new char[] {'='}, 2);
-                if (line.Count() == 2)
+                var nameAndValue = xmlLogParameter.Split(new char[] {'='}, 2);
+                if (nameAndValue.Count() == 2)
                 {
-                    var xmlsPath = line[1].Trim();
+                    var xmlsPath = nameAndValue[1].Trim();
                     string xmlsDirectory = null;
                     try
                     {
@@ -632,7 +632,7 @@ namespace Alrinor.Setup.Clm.Mba
         /// Registers one page per wizard view model before the root view model is built, so each
         /// page can be resolved by its view model type.
         /// </summary>
-        private void CreateMainWndow(ClmBundle bundle)
+        private void CreateMainWindow(ClmBundle bundle)
         {
             var window = new RootWindow();
 
@@ -648,7 +648,7 @@ namespace Alrinor.Setup.Clm.Mba
 
             Application.Current.MainWindow = window;
 
-           var x= new RootViewModel(bundle);
+           new RootViewModel(bundle);
         }
 
     }
