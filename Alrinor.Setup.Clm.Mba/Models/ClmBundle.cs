@@ -22,7 +22,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
     {
         const string LaunchConditionVariable = "LaunchCondition";
         const string LaunchConditionRebootRequiredVariable = "LaunchConditionRebootRequired";
-        const string RootInstallFolderVarialbe = "RootInstallFolder";
+        const string RootInstallFolderVariable = "RootInstallFolder";
         const string VersionNT_630 = "6.3.0.0";
         const string WindowsFirewallService = "MpsSvc";
 
@@ -31,7 +31,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
         bool m_cancelled;
         bool m_licenseAccepted;
         ErrorCode m_errorCode;
-        DetectResult m_searchResult;
+        DetectResult m_detectResult;
         int m_result;
         bool m_firstPackageDetected;
         bool m_hotfixCheckRunning;
@@ -100,7 +100,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
                 {
                     Engine.Log("Installation skipped. The same setup is already installed.");
                     Bootstrapper.XmlLog.ErrorMessage = Alrinor.Setup.Clm.Mba.UI.Resources.Strings.SetupAlreadyInstalled;
-                    Bootstrapper.QuitEngine(0);
+                    Bootstrapper.QuitEngine((int)ErrorCode.Success);
                 }
             }
 
@@ -168,14 +168,14 @@ namespace Alrinor.Setup.Clm.Mba.Models
 
         public DetectResult DetectResult
         {
-            get { return m_searchResult; }
+            get { return m_detectResult; }
             set
             {
                 // The first non-None result wins. Later detections cannot overwrite it, and the
                 // only way back is to set None, which BeginDetect does before each Detect.
-                if ((m_searchResult == DetectResult.None) || (value == DetectResult.None))
+                if ((m_detectResult == DetectResult.None) || (value == DetectResult.None))
                 {
-                    SetProperty(value, nameof(DetectResult), ref m_searchResult);
+                    SetProperty(value, nameof(DetectResult), ref m_detectResult);
                 }
             }
         }
@@ -196,7 +196,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
         public Version Version { get; private set; }
         public Version RelatedBundleVersion { get; private set; }
         public ProductInstallation DowngradePackage { get; private set; }
-        public string LaunchConditon => Engine.GetStringVariable(LaunchConditionVariable);
+        public string LaunchCondition => Engine.GetStringVariable(LaunchConditionVariable);
 
         public string LaunchConditionRebootNotRequired => Engine.GetStringVariable(LaunchConditionRebootRequiredVariable);
 
@@ -204,20 +204,20 @@ namespace Alrinor.Setup.Clm.Mba.Models
         {
             get
             {
-                return Engine.FormatStringVariable(RootInstallFolderVarialbe);
+                return Engine.FormatStringVariable(RootInstallFolderVariable);
             }
             set
             {
                 try
                 {
                     new DirectoryInfo(value);
-                    var isAbsolutePath = Path.IsPathRooted(value);
+                    Path.IsPathRooted(value);
                 }
                 catch (Exception e)
                 {
                     Engine.Log(e.Message);
                 }
-                Engine.StringVariables[RootInstallFolderVarialbe] = value;
+                Engine.StringVariables[RootInstallFolderVariable] = value;
             }
         }
         public bool LicenseAccepted
@@ -500,8 +500,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
                 return true;
             }
 
-            var service = new ServiceController();
-            service = ServiceController.GetServices().Where(s => s.ServiceName == serviceName).FirstOrDefault();
+            var service = ServiceController.GetServices().Where(s => s.ServiceName == serviceName).FirstOrDefault();
             if (service != null)
             {
                 if (!service.Status.Equals(ServiceControllerStatus.Running))
@@ -582,7 +581,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
                     Engine.Log("Reboot required.");
                     DetectResult = DetectResult.RebootConditionFailed;
                 }
-                else if (!Engine.EvaluateCondition(LaunchConditon))
+                else if (!Engine.EvaluateCondition(LaunchCondition))
                 {
                     DetectResult = DetectResult.LaunchConditionFailed;
                 }
@@ -797,8 +796,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
         
         private void ParseCommandLine()
         {
-            var cmd = Command;
-            var args = cmd.GetCommandLineArgs();
+            var args = Command.GetCommandLineArgs();
 
             // Only NAME=value arguments are considered, and each is split at the first equals
             // sign, so the value may itself contain '='.
@@ -945,7 +943,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
             // keeps the cancellation value.
             if ((InstallationState == InstallationState.Applying) &&
                 // ERROR_CANCELLED
-                (1223 == args.ErrorCode))
+                ((int)ErrorCode.UserCancelled == args.ErrorCode))
             {
                 InstallationState = InstallationState.Finished;
                 return;
@@ -1027,7 +1025,7 @@ namespace Alrinor.Setup.Clm.Mba.Models
                     return false;
                 }
 
-                dynamic history = pUpdateSearcher.QueryHistory(0, (int)count);
+                dynamic history = pUpdateSearcher.QueryHistory(0, count);
 
                 if (history == null)
                 {
@@ -1180,22 +1178,22 @@ namespace Alrinor.Setup.Clm.Mba.Models
 
                 if (updates.Count > 0)
                 {
-                    foreach (var Cat in updates)
+                    foreach (var update in updates)
                     {
-                        if (Cat?.Categories != null)
+                        if (update?.Categories != null)
                         {
-                            foreach (var Category in Cat.Categories)
+                            foreach (var category in update.Categories)
                             {
-                                string categoryName = Category.Name;
+                                string categoryName = category.Name;
                                 Engine.Log("CATEGORIE: {0}", categoryName);
                             }
                         }
 
-                        if (Cat?.KBArticleIDs != null)
+                        if (update?.KBArticleIDs != null)
                         {
-                            foreach (var kbart in Cat.KBArticleIDs)
+                            foreach (var kbArticleId in update.KBArticleIDs)
                             {
-                                string kbArticle = "KB" + kbart.ToString();
+                                string kbArticle = "KB" + kbArticleId.ToString();
                                 Engine.Log("Available Update: {0}", kbArticle);
                             }
                         }
