@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Windows;
-using System.Windows.Forms;
 using System.Windows.Input;
 using Alrinor.Setup.Clm.Mba.Extensions;
 using Alrinor.Setup.Clm.Mba.Models;
@@ -196,7 +195,7 @@ namespace Alrinor.Setup.Clm.Mba
                         // ExecuteNext.
                         if (Bundle.RequestedAction == LaunchAction.Install)
                         {
-                            UpdatelInstallSequence(CurrentViewModel);
+                            UpdateInstallSequence(CurrentViewModel);
                         }
                         else if (Bundle.RequestedAction == LaunchAction.Uninstall)
                         {
@@ -215,7 +214,7 @@ namespace Alrinor.Setup.Clm.Mba
         /// current page unchanged. If the state handler has already pushed Progress, the setter's
         /// same-page check prevents a second entry.
         /// </summary>
-        public void UpdatelInstallSequence(ViewModelBase currentViewModel)
+        public void UpdateInstallSequence(ViewModelBase currentViewModel)
         {
             if (currentViewModel == LicenseViewModel)
             {
@@ -293,9 +292,9 @@ namespace Alrinor.Setup.Clm.Mba
                         lock (ProgressViewModel)
                         {
                             // Retrieve the MainWindow
-                            var MainWindow = WpfApplication.Current.MainWindow as IWin32Window as Window;
+                            var MainWindow = WpfApplication.Current.MainWindow;
 
-                            // If MainWindow is not a Window, no prompt appears and Cancelled keeps
+                            // Without a main window, no prompt appears and Cancelled keeps
                             // its value.
                             if (MainWindow != null)
                             {

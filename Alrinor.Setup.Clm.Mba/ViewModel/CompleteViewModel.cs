@@ -15,8 +15,8 @@ namespace Alrinor.Setup.Clm.Mba.ViewModel
         /// <summary>
         /// Initializes a new instance of the <see cref="CompleteViewModel" /> class.
         /// </summary>
-        /// <param name="rootViewNodel">The root view model.</param>
-        public CompleteViewModel(RootViewModel rootViewNodel) : base(rootViewNodel) { }
+        /// <param name="rootViewModel">The root view model.</param>
+        public CompleteViewModel(RootViewModel rootViewModel) : base(rootViewModel) { }
         #endregion
 
         #region Overrides
