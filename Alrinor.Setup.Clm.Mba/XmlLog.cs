@@ -9,6 +9,7 @@ using System.Xml.Linq;
 using System.Xml.Schema;
 using System.Xml.Serialization;
 using Microsoft.Tools.WindowsInstallerXml.Bootstrapper;
+using Alrinor.Setup.Clm.Mba.Models;
 using Alrinor.Setup.Clm.Mba.UI.Resources;
 using DetectRunningFlexera;
 
@@ -104,21 +105,21 @@ namespace Alrinor.Setup.Clm.Mba
                     return m_ErrorMessage;
                 switch (ExitCode)
                 {
-                    case -2145124299: //Windows Updates installing while setup wants to install or uninstall
+                    case (int)ErrorCode.WindowsUpdatesPending: //Windows Updates installing while setup wants to install or uninstall
                         return Strings.WindowsPendingUpdatesDetected;
-                    case 0: //Setup success
+                    case (int)ErrorCode.Success: //Setup success
                         return SuccessMessage;
-                    case 350: //Reboot condition failed, Bundle upgrade not possible
+                    case (int)ErrorCode.DetectRebootRequired: //Reboot condition failed, Bundle upgrade not possible
                         return Strings.RebootConditionFailed;
-                    case 1223: //Setup canceled by user.
+                    case (int)ErrorCode.UserCancelled: //Setup canceled by user.
                         return Strings.CompleteCanceled_Headline;
-                    case 1265: //Downgrade not possible
+                    case (int)ErrorCode.DowngradeNotPossible: //Downgrade not possible
                         return Strings.Downgrade_Warning;
-                    case 1603: //General Mainenance tool fail message
+                    case (int)ErrorCode.Failed: //General Mainenance tool fail message
                         return FailedMessage;
-                    case 1638: //Bundle ist installed with a different UpgradeCode. Uninstall first
+                    case (int)ErrorCode.UnsupportedUpgrade: //Bundle ist installed with a different UpgradeCode. Uninstall first
                         return Strings.BundleUninstallRequired;
-                    case 1639: //Wrong Command line Properties are used. Terminat the Installation.
+                    case (int)ErrorCode.InvalidCommandLine: //Wrong Command line Properties are used. Terminat the Installation.
                         // Example: properties "A" and "B" give "A,B," with a trailing comma.
                         var wrongProperties = new StringBuilder();
                         foreach (var property in WrongCommandLineProperties)
@@ -126,14 +127,14 @@ namespace Alrinor.Setup.Clm.Mba
                             wrongProperties.Append(property + ",");
                         }
                         return String.Format(Strings.Invalid_CommandLine, wrongProperties);
-                    case 1641: //reboot is initiated but still some VC redist reboot is necessary
+                    case (int)ErrorCode.SuccessRebootInitiated: //reboot is initiated but still some VC redist reboot is necessary
                         return Strings.RestartRequiredOnVcRedist;
-                    case 3010: //Reboot is required.
+                    case (int)ErrorCode.SuccessRebootRequired: //Reboot is required.
                         return Strings.RestartRequired;
-                    case 15618: //Applications are blocking the Installation/Uninstallation
+                    case (int)ErrorCode.RunningApplications: //Applications are blocking the Installation/Uninstallation
                         // RunningApps is inserted exactly as it was set.
                         return String.Format(Strings.CloseApplications, RunningApps);
-                    case 61575: //The System requires specified Hotfixes
+                    case (int)ErrorCode.WindowsHotfixRequired: //The System requires specified Hotfixes
                         var missingHotfixes = new StringBuilder();
                         foreach (var id in HotfixIds)
                         {
